@@ -217,7 +217,7 @@ namespace MailReader
                                 else
                                 {
                                     savePath = ConfigurationManager.AppSettings["DownloadPath"];
-                                    unzipFileName = DownloadTempFile(savePath + "\\Temp\\", attachment);
+                                    unzipFileName = DownloadTempFile(savePath + Path.DirectorySeparatorChar + "Temp" + Path.DirectorySeparatorChar, attachment);
                                     savePath = ConfigurationManager.AppSettings["DownloadPath"] + GetFolderName(System.IO.Path.GetFileNameWithoutExtension(unzipFileName).ToUpper());
 
                                 }
@@ -244,9 +244,9 @@ namespace MailReader
 
                                     }
                                 }
-                                using (var fileStream = System.IO.File.Create(di.FullName + "\\" + attachment.FileName))
+                                using (var fileStream = System.IO.File.Create(di.FullName + Path.DirectorySeparatorChar + attachment.FileName))
                                 {
-                                    attachment.ContentObject.DecodeTo(fileStream);
+                                    attachment.Content.DecodeTo(fileStream);
                                 }
                                 File.AppendAllText(logfilePath, "-------------------------------------------------------------------------------------------------------------" + Environment.NewLine);
                                 datetime = " TIMING :" + DateTime.Now.ToString("dd-MMM-yyyy hh:mm:ss tt") + Environment.NewLine;
@@ -258,7 +258,7 @@ namespace MailReader
                                     if (System.IO.Path.GetExtension(fileName).ToLower() != ".dbf")
                                     {
                                         isInvalidFile = true;
-                                        inValidFileName = di.FullName + "\\" + attachment.FileName;
+                                        inValidFileName = di.FullName + Path.DirectorySeparatorChar + attachment.FileName;
                                     }
                                 }
 
@@ -378,11 +378,11 @@ namespace MailReader
                                         else
                                         {
                                             savePath = ConfigurationManager.AppSettings["DownloadPath"];
-                                            tempZipFilePath = savePath + "\\Temp\\" + fileName;
+                                            tempZipFilePath = savePath + Path.DirectorySeparatorChar + "Temp" + Path.DirectorySeparatorChar + fileName;
 
                                             WebClient Client1 = new WebClient();
                                             Client1.DownloadFile(match.Value, tempZipFilePath);
-                                            savePath = ConfigurationManager.AppSettings["DownloadPath"] + GetFolderName(System.IO.Path.GetFileNameWithoutExtension(tempZipFilePath).ToUpper()) + "\\" + fromEmail;
+                                            savePath = ConfigurationManager.AppSettings["DownloadPath"] + GetFolderName(System.IO.Path.GetFileNameWithoutExtension(tempZipFilePath).ToUpper()) + Path.DirectorySeparatorChar + fromEmail;
                                         }
                                         DirectoryInfo di = new DirectoryInfo(savePath);
                                         if (!di.Exists)
@@ -403,8 +403,8 @@ namespace MailReader
                                             }
                                         }
                                         WebClient Client = new WebClient();
-                                        Client.DownloadFile(match.Value, savePath + "\\" + fileName);//download file here
-                                        using (FileStream zipToOpen = new FileStream(savePath + "\\" + fileName, FileMode.Open))
+                                        Client.DownloadFile(match.Value, savePath + Path.DirectorySeparatorChar + fileName);//download file here
+                                        using (FileStream zipToOpen = new FileStream(savePath + Path.DirectorySeparatorChar + fileName, FileMode.Open))
                                         {
                                             using (ZipArchive archive = new ZipArchive(zipToOpen, ZipArchiveMode.Update))
                                             {
@@ -435,7 +435,7 @@ namespace MailReader
                                             if (System.IO.Path.GetExtension(unzipFileName).ToLower() != ".dbf")
                                             {
                                                 isInvalidFile = true;
-                                                inValidFileName = savePath + "\\" + fileName;
+                                                inValidFileName = savePath + Path.DirectorySeparatorChar + fileName;
                                             }
                                         }
 
@@ -587,11 +587,11 @@ namespace MailReader
 
                     }
                 }
-                using (var fileStream = System.IO.File.Create(di.FullName + "\\" + attachment.FileName))
+                using (var fileStream = System.IO.File.Create(di.FullName + Path.DirectorySeparatorChar + attachment.FileName))
                 {
-                    attachment.ContentObject.DecodeTo(fileStream);
+                    attachment.Content.DecodeTo(fileStream);
                 }
-                using (FileStream zipToOpen = new FileStream(di.FullName + "\\" + attachment.FileName, FileMode.Open))
+                using (FileStream zipToOpen = new FileStream(di.FullName + Path.DirectorySeparatorChar + attachment.FileName, FileMode.Open))
                 {
                     using (ZipArchive archive = new ZipArchive(zipToOpen, ZipArchiveMode.Update))
                     {
