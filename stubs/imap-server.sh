@@ -14,7 +14,7 @@ if [ ! -f "$dir/cert.pem" ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost -addext subjectAltName=DNS:localhost \
     -keyout "$dir/key.pem" -out "$dir/cert.pem" 2>/dev/null
   cp "$dir/cert.pem" /usr/local/share/ca-certificates/mailreader-imap-stub.crt
-  update-ca-certificates >/dev/null
+  update-ca-certificates >/dev/null 2>&1
 fi
 echo "$(setting PopAuthenticateEmailID):{PLAIN}$(setting PopAuthenticatePassword)" > "$dir/passwd"
 cat > "$dir/dovecot.conf" <<CONF
