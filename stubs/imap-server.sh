@@ -47,4 +47,5 @@ service imap-login {
   }
 }
 CONF
-dovecot -c "$dir/dovecot.conf"
+# its own output goes to the log: a daemon holding the caller's stderr would keep a pipe from closing
+dovecot -c "$dir/dovecot.conf" </dev/null >/dev/null 2>>"$dir/dovecot.log" || { tail "$dir/dovecot.log" >&2; exit 1; }
