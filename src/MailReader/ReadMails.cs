@@ -244,7 +244,7 @@ namespace MailReader
 
                                     }
                                 }
-                                using (var fileStream = System.IO.File.Create(di.FullName + Path.DirectorySeparatorChar + attachment.FileName))
+                                using (var fileStream = System.IO.File.Create(di.FullName + Path.DirectorySeparatorChar + Path.GetFileName(attachment.FileName)))
                                 {
                                     attachment.Content.DecodeTo(fileStream);
                                 }
@@ -379,6 +379,7 @@ namespace MailReader
                                         {
                                             savePath = ConfigurationManager.AppSettings["DownloadPath"];
                                             tempZipFilePath = savePath + Path.DirectorySeparatorChar + "Temp" + Path.DirectorySeparatorChar + fileName;
+                                            Directory.CreateDirectory(savePath + Path.DirectorySeparatorChar + "Temp");
 
                                             WebClient Client1 = new WebClient();
                                             Client1.DownloadFile(match.Value, tempZipFilePath);
@@ -587,11 +588,11 @@ namespace MailReader
 
                     }
                 }
-                using (var fileStream = System.IO.File.Create(di.FullName + Path.DirectorySeparatorChar + attachment.FileName))
+                using (var fileStream = System.IO.File.Create(di.FullName + Path.DirectorySeparatorChar + Path.GetFileName(attachment.FileName)))
                 {
                     attachment.Content.DecodeTo(fileStream);
                 }
-                using (FileStream zipToOpen = new FileStream(di.FullName + Path.DirectorySeparatorChar + attachment.FileName, FileMode.Open))
+                using (FileStream zipToOpen = new FileStream(di.FullName + Path.DirectorySeparatorChar + Path.GetFileName(attachment.FileName), FileMode.Open))
                 {
                     using (ZipArchive archive = new ZipArchive(zipToOpen, ZipArchiveMode.Update))
                     {
@@ -604,6 +605,10 @@ namespace MailReader
                         }
                     }
                 }
+            }
+            catch (InvalidDataException)
+            {
+                folderName = attachment.FileName;
             }
             catch
             {

@@ -99,7 +99,7 @@ namespace MailReader.Tests
         {
             BodyBuilder builder = new BodyBuilder { TextBody = text };
             if (csvName != null)
-                builder.Attachments.Add(csvName, Encoding.ASCII.GetBytes("folio,amount\n1,100\n"));
+                builder.Attachments.Add(csvName, Encoding.ASCII.GetBytes("folio,amount\n1,100\n")).ContentDisposition.FileName = csvName;
             return new MimeMessage(new[] { MailboxAddress.Parse(from) }, new[] { MailboxAddress.Parse(to) }, "Mail back report", builder.ToMessageBody());
         }
 
@@ -134,11 +134,13 @@ namespace MailReader.Tests
         public void AllMailsAttachmentsAndLinkedZipsAreSaved()
         {
             Deliver(Mail("someone@example.org", "investor@example.com", "Report attached", "report.csv"),
-                Mail("other@example.net", "investor@example.com", LinkToZip("MLBK1234.zip", "MLBK1234.dbf")));
+                Mail("other@example.net", "investor@example.com", LinkToZip("MLBK1234.zip", "MLBK1234.dbf")),
+                Mail("someone@example.org", "investor@example.com", "Report attached", "../escaped.csv"));
 
             Program.Main();
 
             Assert.True(File.Exists(Path.Combine(downloads, "report.csv")));
+            Assert.True(File.Exists(Path.Combine(downloads, "escaped.csv")));
             Assert.True(File.Exists(Path.Combine(downloads, "MLBK1234.zip")));
         }
 
@@ -153,15 +155,16 @@ namespace MailReader.Tests
         }
 
         [Fact]
-        public void InceptionFilesLinkedZipByRegistrarAndSender()
+        public void InceptionFilesDownloadsByRegistrar()
         {
             Configure("IsInceptionService", "1");
-            Directory.CreateDirectory(Path.Combine(workDir, "Inception", "Temp"));
-            Deliver(Mail("mailback@cams.example.com", "investor@example.com", LinkToZip("CAS1234R2.zip", "CAS1234R2.dbf")));
+            Deliver(Mail("mailback@cams.example.com", "investor@example.com", LinkToZip("CAS1234R2.zip", "CAS1234R2.dbf")),
+                Mail("mailback@karvy.example.com", "investor@example.com", "Report attached", "WM1234.csv"));
 
             new ReadMails().Read_Emails(logfilePath);
 
             Assert.True(File.Exists(Path.Combine(workDir, "Inception", "CAMS", "mailback@cams.example.com", "CAS1234R2.zip")));
+            Assert.True(File.Exists(Path.Combine(workDir, "Inception", "KARVY", "WM1234.csv")));
         }
 
         [Fact]
