@@ -379,7 +379,7 @@ namespace MailReader
                                         {
                                             savePath = ConfigurationManager.AppSettings["DownloadPath"];
                                             tempZipFilePath = savePath + Path.DirectorySeparatorChar + "Temp" + Path.DirectorySeparatorChar + fileName;
-                                            Directory.CreateDirectory(savePath + Path.DirectorySeparatorChar + "Temp");
+                                            Directory.CreateDirectory(Path.GetDirectoryName(tempZipFilePath));
 
                                             WebClient Client1 = new WebClient();
                                             Client1.DownloadFile(match.Value, tempZipFilePath);
