@@ -226,8 +226,7 @@ namespace MailReader
                                 {
                                     di.Create();
                                 }
-                                DirectoryInfo destDir = new DirectoryInfo(di.FullName);
-                                FileInfo[] destFiles = destDir.GetFiles();
+                                FileInfo[] destFiles = di.GetFiles();
                                 if (destFiles.Length > 0)
                                 {
                                     foreach (FileInfo file in destFiles)
@@ -390,8 +389,7 @@ namespace MailReader
                                         {
                                             di.Create();
                                         }
-                                        DirectoryInfo destDir = new DirectoryInfo(di.FullName);
-                                        FileInfo[] destFiles = destDir.GetFiles();
+                                        FileInfo[] destFiles = di.GetFiles();
                                         if (destFiles.Length > 0)
                                         {
                                             foreach (FileInfo file in destFiles)
@@ -570,8 +568,7 @@ namespace MailReader
                 {
                     di.Create();
                 }
-                DirectoryInfo destDir = new DirectoryInfo(di.FullName);
-                FileInfo[] destFiles = destDir.GetFiles();
+                FileInfo[] destFiles = di.GetFiles();
                 if (destFiles.Length > 0)
                 {
                     foreach (FileInfo file in destFiles)
