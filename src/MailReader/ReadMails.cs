@@ -94,7 +94,6 @@ namespace MailReader
         {
             string logMessage = "";
             string datetime = "";
-            string _logData = string.Empty;
             MailKitRepository objMailKitRepository = null;
             string mailKitRepositoryName = string.Empty;
             try
@@ -141,9 +140,7 @@ namespace MailReader
         internal void DownloadAttchmentFile(MimeMessage mimeMesage, string logfilePath, ref bool isFileFound, ref bool isInvalidFile, ref string mailID, ref string inValidFileName)
         {
             string savePath = string.Empty;
-            string logData = string.Empty;
             string fileName = string.Empty;
-            string tempZipFilePath = string.Empty;
             string datetime = "";
             string logMessage = "";
             string fromEmail = string.Empty;
@@ -151,10 +148,8 @@ namespace MailReader
             string[] emailIDs = null;
             string compareID = string.Empty;
             string unzipFileName = string.Empty;
-            decimal fileSize;
             IEnumerable<MimeKit.MailboxAddress> messagefrom = null;
             IEnumerable<MimeKit.MailboxAddress> messageTo = null;
-            fileSize = 0;
             try
             {
                 emailIDs = new string[5];
