@@ -375,8 +375,8 @@ namespace MailReader
                                             tempZipFilePath = savePath + Path.DirectorySeparatorChar + "Temp" + Path.DirectorySeparatorChar + fileName;
                                             Directory.CreateDirectory(Path.GetDirectoryName(tempZipFilePath));
 
-                                            WebClient Client1 = new WebClient();
-                                            Client1.DownloadFile(match.Value, tempZipFilePath);
+                                            WebClient tempZipClient = new WebClient();
+                                            tempZipClient.DownloadFile(match.Value, tempZipFilePath);
                                             savePath = ConfigurationManager.AppSettings["DownloadPath"] + GetFolderName(System.IO.Path.GetFileNameWithoutExtension(tempZipFilePath).ToUpper()) + Path.DirectorySeparatorChar + fromEmail;
                                         }
                                         DirectoryInfo di = new DirectoryInfo(savePath);
